@@ -32,7 +32,7 @@ namespace GeoInfoVIntegra
         {
           System.Array.Resize(ref clArr, m_Data.m_iClauseNo);
           IntPtr ptr = m_Data.m_pClauseArr;
-          int addr = ptr.ToInt32();
+          long addr = ptr.ToInt64();
 
           for(int i=0;i<m_Data.m_iClauseNo;i++)
           {
@@ -59,7 +59,7 @@ namespace GeoInfoVIntegra
           ClauseStc[] tmpStc;
           tmpStc = new ClauseStc[value.Length];
           IntPtr ptrDane = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(System.Runtime.InteropServices.Marshal.SizeOf(tmpStc[0]) * value.Length);
-          int addrDane = ptrDane.ToInt32();
+          long addrDane = ptrDane.ToInt64();
 
           for(int i=0;i<value.Length;i++)
           {

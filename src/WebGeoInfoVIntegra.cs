@@ -100,9 +100,8 @@ namespace GeoInfoVIntegra
                 // an empty Subjects array gives a zero-length block and iSbjSize 0, while null
                 // leaves pSubjTmp as IntPtr.Zero.
                 pSubjTmp = Marshal.AllocCoTaskMem(iSbjSize * sizeof(int));
-                // Addresses are carried as a 32-bit int and rebuilt with new IntPtr, so this
-                // pointer walk assumes a 32-bit process.
-                int iPtr = pSubjTmp.ToInt32();
+                // Addresses are carried as a 64-bit long and rebuilt with new IntPtr.
+                long iPtr = pSubjTmp.ToInt64();
                 for (int j = 0; j < iSbjSize; j++)
                 {
                     IntPtr pTmp = new IntPtr(iPtr);
@@ -152,7 +151,7 @@ namespace GeoInfoVIntegra
                         // dropped from the count but still read below.
                         int iNoWlc = iSize / 3;
                         Owner[] OwnerList = new Owner[iNoWlc];
-                        int iPtr = pOwnersArr.ToInt32();
+                        long iPtr = pOwnersArr.ToInt64();
                         EdiNetAttribute[] EdiNetAtrArr = null;
                         Array.Resize(ref EdiNetAtrArr, iSize);
                         for (int j = 0; j < iSize; j++)
@@ -668,7 +667,7 @@ namespace GeoInfoVIntegra
                             // block; it is only filled when both a count and a pointer are
                             // present.
                             Array.Resize(ref Subjects, iNoSubject);
-                            int iPtr = pSubjects.ToInt32();
+                            long iPtr = pSubjects.ToInt64();
                             for (int i = 0; i < iNoSubject; i++)
                             {
                                 EdiSubjectStc SubStc = new EdiSubjectStc();
@@ -946,7 +945,7 @@ namespace GeoInfoVIntegra
                 if (iRetCode == 0 && iOutSize > 0 && pDataOut != IntPtr.Zero)
                 {
                     EdiNetAttributeStc[] outStc = new EdiNetAttributeStc[iOutSize];
-                    int iPtr = pDataOut.ToInt32();
+                    long iPtr = pDataOut.ToInt64();
                     for (int i = 0; i < iOutSize; i++)
                     {
                         outStc[i] = new EdiNetAttributeStc();
@@ -1059,7 +1058,7 @@ namespace GeoInfoVIntegra
                 // The block size is taken from DescArr[0], so an empty non-null array fails with
                 // an index error before the try block is entered.
                 pDescRec = Marshal.AllocCoTaskMem(DescArr.Length * Marshal.SizeOf(DescArr[0]));
-                int iPtr = pDescRec.ToInt32();
+                long iPtr = pDescRec.ToInt64();
                 for (int i = 0; i < DescArr.Length; i++)
                 {
                     IntPtr pDescTmp = new IntPtr(iPtr);
@@ -1079,7 +1078,7 @@ namespace GeoInfoVIntegra
             {
                 csMessage += AddDataArr.Length.ToString() + "\n";
                 pAdDataRec = Marshal.AllocCoTaskMem(AddDataArr.Length * Marshal.SizeOf(AddDataArr[0]));
-                int iPtr = pAdDataRec.ToInt32();
+                long iPtr = pAdDataRec.ToInt64();
                 for (int i = 0; i < AddDataArr.Length; i++)
                 {
                     IntPtr pAdDaTmp = new IntPtr(iPtr);
@@ -1119,7 +1118,7 @@ namespace GeoInfoVIntegra
                         if (pData != IntPtr.Zero)
                         {
                             Array.Resize(ref DataArr, iNoData);
-                            int iPtr = pData.ToInt32();
+                            long iPtr = pData.ToInt64();
                             for (int i = 0; i < iNoData; i++)
                             {
                                 EdiDataStc EdiDataStc = new EdiDataStc();
@@ -1142,7 +1141,7 @@ namespace GeoInfoVIntegra
                         {
                             csMessage += iNoPoint.ToString() + "\n";
                             Array.Resize(ref PointArr, iNoPoint);
-                            int iPtr = pPoint.ToInt32();
+                            long iPtr = pPoint.ToInt64();
                             for (int i = 0; i < iNoPoint; i++)
                             {
                                 EdiPointStc EdiPointStc = new EdiPointStc();

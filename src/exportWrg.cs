@@ -110,9 +110,8 @@ namespace GeoInfoVIntegra
                     // Each int takes 4 bytes in unmanaged memory. For example, 3 subjects give a
                     // 12-byte block holding three 32-bit values in a row.
                     ptr = Marshal.AllocCoTaskMem(num7 * 4);
-                    // The address is kept as a 32-bit int, so this arithmetic assumes a 32-bit
-                    // process.
-                    int num6 = ptr.ToInt32();
+                    // The address is kept as a 64-bit long.
+                    long num6 = ptr.ToInt64();
                     for (num5 = 0; num5 < num7; num5++)
                     {
                         IntPtr ptr2 = new IntPtr(num6);
@@ -141,7 +140,7 @@ namespace GeoInfoVIntegra
                     // The block size is the count times the marshalled size of one ClauseStc. Each
                     // clause is then written at its own offset in turn.
                     pClauses = Marshal.AllocCoTaskMem(num9 * Marshal.SizeOf(clauseArray[0]));
-                    int integer = pClauses.ToInt32();
+                    long integer = pClauses.ToInt64();
                     for (int i = 0; i < num9; i++)
                     {
                         IntPtr ptr5 = new IntPtr(integer);

@@ -87,8 +87,8 @@ namespace GeoInfoVIntegra
                     // Each subject takes 4 bytes and they are packed with no gaps. For example, 5
                     // subjects give a 20-byte block.
                     ptr = Marshal.AllocCoTaskMem(num5 * 4);
-                    // The address is kept as a 32-bit int, so this assumes a 32-bit process.
-                    int num4 = ptr.ToInt32();
+                    // The address is kept as a 64-bit long.
+                    long num4 = ptr.ToInt64();
                     for (length = 0; length < num5; length++)
                     {
                         IntPtr ptr2 = new IntPtr(num4);
@@ -115,7 +115,7 @@ namespace GeoInfoVIntegra
                     // The size is the count times one marshalled ClauseStc, and the clauses are
                     // written in sequence.
                     pClauses = Marshal.AllocCoTaskMem(num7 * Marshal.SizeOf(clauseArray[0]));
-                    int integer = pClauses.ToInt32();
+                    long integer = pClauses.ToInt64();
                     for (int i = 0; i < num7; i++)
                     {
                         IntPtr ptr5 = new IntPtr(integer);

@@ -73,7 +73,7 @@ namespace GeoInfoVIntegra
 
               iNoSubjects = m_subjects.Length;
               subjPtr = Marshal.AllocCoTaskMem(iNoSubjects * 4);
-              int subjAddr = subjPtr.ToInt32();
+              long subjAddr = subjPtr.ToInt64();
               for(int i=0;i<iNoSubjects;i++)
               {
                 IntPtr subjTmpPtr = new IntPtr(subjAddr);
