@@ -513,16 +513,16 @@ int WebIntegraExportWrg(int iIdx, sqlite3 *pDB, int iType, const EdiValueStc *Id
   char csJew[256];
   double dArea;
   *csFileName = NULL;
-  for (int i = 0; i < iNoId; i++)
-    if (!GetParcel(pDB, IdArr[i].m_csValue, csJew, sizeof(csJew), &dArea))
-      return Fail(ErrInfo, 1, "Działka '%s' nie istnieje w rejestrze", IdArr[i].m_csValue);
-
   sqlite3_str *Text = sqlite3_str_new(pDB);
   sqlite3_str_appendf(Text, "Wypis z rejestru gruntów\nTyp: %d (%s)\nFlagi: %d\nUżytkownik: %s\nSkala: %s\n",
                       iType, iType == 0 ? "prywatny" : "publiczny", eFlags, csUser, csScale);
   for (int i = 0; i < iNoId; i++)
   {
-    GetParcel(pDB, IdArr[i].m_csValue, csJew, sizeof(csJew), &dArea);
+    if (!GetParcel(pDB, IdArr[i].m_csValue, csJew, sizeof(csJew), &dArea))
+    {
+      sqlite3_free(sqlite3_str_finish(Text));
+      return Fail(ErrInfo, 1, "Działka '%s' nie istnieje w rejestrze", IdArr[i].m_csValue);
+    }
     if (iNoJew > 0 && !InList(csJew, pJEW, iNoJew))
       continue;
     sqlite3_str_appendf(Text, "\nDziałka: %s\nJednostka ewidencyjna: %s\nPowierzchnia [ha]: %.4f\n", IdArr[i].m_csValue, csJew, dArea);
