@@ -14,6 +14,7 @@ namespace GeoInfoVIntegraTests
     [Fact]
     public void exportWRG_AnswersAZipOfThePrivateExtract_AndLeavesNoFile()
     {
+      GlobalElements.g_MainConfig.MapDrive();
       string[] Before = Directory.GetFiles(GlobalElements.g_MainConfig.m_ExportPath);
       byte[] vBuffer;
       IOSRFullErrorData ret = m_Service.exportWRG(0, Parcels, new[] { "Kowalska" }, 0, null, null, "jan", "1:500", new[] { "146501_1" }, out vBuffer);
