@@ -344,42 +344,48 @@ namespace GeoInfoVIntegra
                 throw config;
             }
             
-            GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed new IOSRThread", iLogIndex);
-           
-            // The worker thread is kept in a single global slot and gets the semaphore by
-            // reference; the slot is cleared and the semaphore released below once LockStart
-            // returns.
-            GlobalElements.g_Thread = new IOSRThread(new System.Threading.ThreadStart(_exportWrg.ExportWRG), ref GlobalElements.g_Logger, ref GlobalElements.g_ThreadSemaphore, iLogIndex, "ExportWRG");
-	GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed LockStart", iLogIndex);
-            GlobalElements.g_MainConfig.MapDrive();
-            // The buffer and error data are read from _exportWrg right after this call, so
-            // LockStart has to return only once the job has finished.
-            GlobalElements.g_Thread.LockStart();
-
-            GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Po LockStart", iLogIndex);
-
-            vBuffer = _exportWrg.m_vBuffer;
-            iErrorCode = _exportWrg.m_ErrInfoStc.m_iRetCode;
-            // When the job ends in an unmanaged exception, the caller gets an empty buffer instead
-            // of null or a partial buffer.
-            if (iErrorCode == (int)IOSRWebError.EWR_UNMANAGED_EXCEPTION)
-                vBuffer = new byte[0];
-
-            ErrInfoStc = _exportWrg.m_ErrInfoStc;
-
             try
             {
-                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed IOSRThread = null", iLogIndex);
-                GlobalElements.g_Thread = null;
-                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.Release", iLogIndex);
-                // The semaphore is released here on the normal path; an exception from Release is
-                // logged and swallowed so the error data from the job is still returned.
-                GlobalElements.g_ThreadSemaphore.Release();
-            }
-            catch (Exception e)
-            {
-                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, e, iLogIndex);
+                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed new IOSRThread", iLogIndex);
+           
+                // The worker thread is kept in a single global slot and gets the semaphore by
+                // reference; the slot is cleared and the semaphore released below once LockStart
+                // returns.
+                GlobalElements.g_Thread = new IOSRThread(new System.Threading.ThreadStart(_exportWrg.ExportWRG), ref GlobalElements.g_Logger, ref GlobalElements.g_ThreadSemaphore, iLogIndex, "ExportWRG");
+    	GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed LockStart", iLogIndex);
+                GlobalElements.g_MainConfig.MapDrive();
+                // The buffer and error data are read from _exportWrg right after this call, so
+                // LockStart has to return only once the job has finished.
+                GlobalElements.g_Thread.LockStart();
 
+                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Po LockStart", iLogIndex);
+
+                vBuffer = _exportWrg.m_vBuffer;
+                iErrorCode = _exportWrg.m_ErrInfoStc.m_iRetCode;
+                // When the job ends in an unmanaged exception, the caller gets an empty buffer instead
+                // of null or a partial buffer.
+                if (iErrorCode == (int)IOSRWebError.EWR_UNMANAGED_EXCEPTION)
+                    vBuffer = new byte[0];
+
+                ErrInfoStc = _exportWrg.m_ErrInfoStc;
+            }
+            finally
+            {
+                try
+                {
+                    GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed IOSRThread = null", iLogIndex);
+                    GlobalElements.g_Thread = null;
+                    GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.Release", iLogIndex);
+                    // The semaphore is released here on every path, also when starting the job throws;
+                    // an exception from Release is logged and swallowed so the error data from the job
+                    // is still returned.
+                    GlobalElements.g_ThreadSemaphore.Release();
+                }
+                catch (Exception e)
+                {
+                    GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, e, iLogIndex);
+
+                }
             }
 
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Koniec ExportWRG ##########", iLogIndex);
@@ -489,36 +495,41 @@ namespace GeoInfoVIntegra
                 throw config;
             }
 
-            GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed new IOSRThread", iLogIndex);
-
-            GlobalElements.g_Thread = new IOSRThread(new System.Threading.ThreadStart(_groundClassRaport.GroundClassRaport), ref GlobalElements.g_Logger, ref GlobalElements.g_ThreadSemaphore, iLogIndex, "GroundClassReport");
-	
-	GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed LockStart", iLogIndex);
-            // MapDrive is also called above before the worker object is built, and is called again
-            // right before the job starts.
-            GlobalElements.g_MainConfig.MapDrive();
-            GlobalElements.g_Thread.LockStart();
-
-            GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Po LockStart", iLogIndex);
-
-            vBuffer = _groundClassRaport.m_vBuffer;
-            iErrorCode = _groundClassRaport.m_ErrInfoStc.m_iRetCode;
-            if (iErrorCode == (int)IOSRWebError.EWR_UNMANAGED_EXCEPTION)
-                vBuffer = new byte[0];
-
-            ErrInfoStc = _groundClassRaport.m_ErrInfoStc;
-
             try
             {
-                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed IOSRThread = null", iLogIndex);
-                GlobalElements.g_Thread = null;
-                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.Release", iLogIndex);
-                // Any exception from clearing the thread slot or releasing the semaphore is
-                // ignored here, without logging.
-                GlobalElements.g_ThreadSemaphore.Release();
+                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed new IOSRThread", iLogIndex);
+
+                GlobalElements.g_Thread = new IOSRThread(new System.Threading.ThreadStart(_groundClassRaport.GroundClassRaport), ref GlobalElements.g_Logger, ref GlobalElements.g_ThreadSemaphore, iLogIndex, "GroundClassReport");
+	
+    	GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed LockStart", iLogIndex);
+                // MapDrive is also called above before the worker object is built, and is called again
+                // right before the job starts.
+                GlobalElements.g_MainConfig.MapDrive();
+                GlobalElements.g_Thread.LockStart();
+
+                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Po LockStart", iLogIndex);
+
+                vBuffer = _groundClassRaport.m_vBuffer;
+                iErrorCode = _groundClassRaport.m_ErrInfoStc.m_iRetCode;
+                if (iErrorCode == (int)IOSRWebError.EWR_UNMANAGED_EXCEPTION)
+                    vBuffer = new byte[0];
+
+                ErrInfoStc = _groundClassRaport.m_ErrInfoStc;
             }
-            catch (Exception)
+            finally
             {
+                try
+                {
+                    GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed IOSRThread = null", iLogIndex);
+                    GlobalElements.g_Thread = null;
+                    GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.Release", iLogIndex);
+                    // Any exception from clearing the thread slot or releasing the semaphore is
+                    // ignored here, without logging.
+                    GlobalElements.g_ThreadSemaphore.Release();
+                }
+                catch (Exception)
+                {
+                }
             }
 
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Koniec WebIntegraGroundClassReport ##########", iLogIndex);
@@ -588,34 +599,39 @@ namespace GeoInfoVIntegra
                 throw config;
             }
 
-            GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed new IOSRThread", iLogIndex);
-
-            // Uses the same thread name as the soil-class report, so log entries from the two jobs
-            // carry the same label.
-            GlobalElements.g_Thread = new IOSRThread(new System.Threading.ThreadStart(_rciwnRaport.RciwnRaport), ref GlobalElements.g_Logger, ref GlobalElements.g_ThreadSemaphore, iLogIndex, "GroundClassReport");
-
-            GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed LockStart", iLogIndex);
-            GlobalElements.g_MainConfig.MapDrive();
-            GlobalElements.g_Thread.LockStart();
-
-            GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Po LockStart", iLogIndex);
-
-            vBuffer = _rciwnRaport.m_vBuffer;
-            iErrorCode = _rciwnRaport.m_ErrInfoStc.m_iRetCode;
-            if (iErrorCode == (int)IOSRWebError.EWR_UNMANAGED_EXCEPTION)
-                vBuffer = new byte[0];
-
-            ErrInfoStc = _rciwnRaport.m_ErrInfoStc;
-
             try
             {
-                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed IOSRThread = null", iLogIndex);
-                GlobalElements.g_Thread = null;
-                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.Release", iLogIndex);
-                GlobalElements.g_ThreadSemaphore.Release();
+                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed new IOSRThread", iLogIndex);
+
+                // Uses the same thread name as the soil-class report, so log entries from the two jobs
+                // carry the same label.
+                GlobalElements.g_Thread = new IOSRThread(new System.Threading.ThreadStart(_rciwnRaport.RciwnRaport), ref GlobalElements.g_Logger, ref GlobalElements.g_ThreadSemaphore, iLogIndex, "GroundClassReport");
+
+                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed LockStart", iLogIndex);
+                GlobalElements.g_MainConfig.MapDrive();
+                GlobalElements.g_Thread.LockStart();
+
+                GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Po LockStart", iLogIndex);
+
+                vBuffer = _rciwnRaport.m_vBuffer;
+                iErrorCode = _rciwnRaport.m_ErrInfoStc.m_iRetCode;
+                if (iErrorCode == (int)IOSRWebError.EWR_UNMANAGED_EXCEPTION)
+                    vBuffer = new byte[0];
+
+                ErrInfoStc = _rciwnRaport.m_ErrInfoStc;
             }
-            catch (Exception)
+            finally
             {
+                try
+                {
+                    GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed IOSRThread = null", iLogIndex);
+                    GlobalElements.g_Thread = null;
+                    GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.Release", iLogIndex);
+                    GlobalElements.g_ThreadSemaphore.Release();
+                }
+                catch (Exception)
+                {
+                }
             }
 
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Koniec rciwnRaport ##########", iLogIndex);

@@ -57,6 +57,25 @@ namespace GeoInfoVIntegraTests
     }
 
     [Fact]
+    public void exportWRG_FreesItsJobSlot_WhenTheExportFolderCannotBeMade()
+    {
+      byte[] vBuffer;
+      string csExportPath = GlobalElements.g_MainConfig.m_ExportPath, csFile = Path.GetTempFileName();
+      GlobalElements.g_MainConfig.m_ExportPath = csFile + "/";
+      try
+      {
+        Assert.ThrowsAny<IOException>(() => m_Service.exportWRG(0, Parcels, null, 0, null, null, "jan", "1:500", null, out vBuffer));
+      }
+      finally
+      {
+        GlobalElements.g_MainConfig.m_ExportPath = csExportPath;
+        File.Delete(csFile);
+      }
+
+      Assert.Equal(0, m_Service.exportWRG(0, Parcels, null, 0, null, null, "jan", "1:500", null, out vBuffer).iRetCode);
+    }
+
+    [Fact]
     public void GroundClassReport_AnswersAZipOfTheLandClassesAndTotals()
     {
       byte[] vBuffer;
