@@ -210,6 +210,8 @@ namespace GeoInfoVIntegra
                 // Runs on every path, including after ReInitConnect; iHandler is still 0 if
                 // GetConnect never returned.
                 GlobalElements.g_ConnectPool.ReleaseConnect(iHandler);
+                if (pSubjTmp != IntPtr.Zero)
+                    Marshal.FreeCoTaskMem(pSubjTmp);
                 GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Koniec GetOwner ##########", iLogIndex);
             }
         }

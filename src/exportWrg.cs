@@ -70,6 +70,8 @@ namespace GeoInfoVIntegra
             GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, GlobalElements.g_MainConfig.GetDiskList(), -1);
             string csFileName = "";
             int num3 = 0;
+            IntPtr ptr = IntPtr.Zero;
+            IntPtr pClauses = IntPtr.Zero;
             try
             {
                 string message = "Type: " + this.m_iType + " User: " + this.m_User + " Scale: " + this.m_scale + "\n";
@@ -101,7 +103,6 @@ namespace GeoInfoVIntegra
                     message = message + "pusta\n";
                 }
                 int num7 = 0;
-                IntPtr ptr = IntPtr.Zero;
                 message = message + "\nSubjects:\n";
                 if ((this.m_subjects != null) && (this.m_subjects.Length > 0))
                 {
@@ -130,7 +131,6 @@ namespace GeoInfoVIntegra
                     message = message + "null\n";
                 }
                 int num9 = 0;
-                IntPtr pClauses = IntPtr.Zero;
                 message = message + "\nKlauzule: ";
                 if ((this.m_clauses != null) && (this.m_clauses.Length > 0))
                 {
@@ -273,6 +273,8 @@ namespace GeoInfoVIntegra
                 // The connection is released even when the export throws. If GetConnect was never
                 // reached, the index passed here is still -1.
                 GlobalElements.g_ConnectPool.ReleaseConnect(index);
+                Marshal.FreeCoTaskMem(ptr);
+                Marshal.FreeCoTaskMem(pClauses);
                 try
                 {
                     // The shared semaphore is released only when auto-release is on. Any error

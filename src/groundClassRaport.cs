@@ -43,6 +43,8 @@ namespace GeoInfoVIntegra
             GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.WARNING, "Poczatek GroundClassRaport", iToken);
             string csFileName = "";
             int num3 = 0;
+            IntPtr ptr = IntPtr.Zero;
+            IntPtr pClauses = IntPtr.Zero;
             try
             {
                 string message = "User: " + this.m_User + "\n";
@@ -79,7 +81,6 @@ namespace GeoInfoVIntegra
                 }
                 message = message + "\nSubjects: ";
                 int num5 = 0;
-                IntPtr ptr = IntPtr.Zero;
                 if ((this.m_subjects != null) && (this.m_subjects.Length > 0))
                 {
                     message = message + this.m_subjects.Length + "\n";
@@ -106,7 +107,6 @@ namespace GeoInfoVIntegra
                 }
                 message = message + "\nKlauzule: ";
                 int num7 = 0;
-                IntPtr pClauses = IntPtr.Zero;
                 if ((this.m_clauses != null) && (this.m_clauses.Length > 0))
                 {
                     message = message + this.m_clauses.Length + "\n";
@@ -207,6 +207,8 @@ namespace GeoInfoVIntegra
                 // This runs in every case. If the connection was never obtained, the index passed
                 // here is -1.
                 GlobalElements.g_ConnectPool.ReleaseConnect(index);
+                Marshal.FreeCoTaskMem(ptr);
+                Marshal.FreeCoTaskMem(pClauses);
                 try
                 {
                     // Errors from releasing the semaphore are logged at DEBUG level and not passed

@@ -38,6 +38,7 @@ namespace GeoInfoVIntegra
 
           string csFileName = "";
           int iRetInt;
+          IntPtr subjPtr = IntPtr.Zero;
 
           IOSRDebugLevel iRegLevel = GlobalElements.g_MainConfig.m_Logger.eDebugLevel;
 
@@ -65,7 +66,6 @@ namespace GeoInfoVIntegra
             }
 
             int iNoSubjects=0;
-            IntPtr subjPtr = IntPtr.Zero;
             csMessage += "Subjects: ";
             if(m_subjects != null)
             {
@@ -137,6 +137,7 @@ namespace GeoInfoVIntegra
           finally
           {
             GlobalElements.g_ConnectPool.ReleaseConnect(iCon);
+            Marshal.FreeCoTaskMem(subjPtr);
 
             try
             {
