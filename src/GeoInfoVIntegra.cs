@@ -22,6 +22,11 @@ namespace GeoInfoVIntegra
       SetGetClause( Data );
     }
 
+    ~GetClauseParam()
+    {
+      System.Runtime.InteropServices.Marshal.FreeCoTaskMem(m_Data.m_pClauseArr);
+    }
+
     public Clause[] Clause
     {
       get
