@@ -78,9 +78,8 @@ namespace GeoInfoVIntegra
                 message = message + "IdArr: ";
                 IOSRCommon.EdiValueStc[] idArr = null;
                 int num5;
-                // Unlike the other inputs, m_idG5 is not checked for null here. A null array
-                // throws, and the throw is caught below as an ordinary exception.
-                if (this.m_idG5.Length > 0)
+                // A null m_idG5 is treated like an empty one, as for the other inputs.
+                if ((this.m_idG5 != null) && (this.m_idG5.Length > 0))
                 {
                     message = message + this.m_idG5.Length + "\n";
                     // Resizing a null array creates a new array of that length, so idArr stays

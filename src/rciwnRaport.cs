@@ -46,7 +46,7 @@ namespace GeoInfoVIntegra
           {
             string csMessage = "IdArr: ";
             IOSRCommon.EdiValueStc[] idArr = null;
-            if(m_idG5.Length > 0)
+            if(m_idG5 != null && m_idG5.Length > 0)
             {
               csMessage = csMessage + m_idG5.Length + "\n";
               System.Array.Resize( ref idArr, m_idG5.Length );
