@@ -1121,9 +1121,11 @@ namespace GeoInfoVIntegra
                 GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMID, "Przed WebIntegraDataExt", iLogIndex);
                 iRetCode = WebIntegraDataExt(IOSRConnectType.CT_READ_WRITE, pDB, csCode, csIdentifier, pDescRec, iNoDesc, pAdDataRec, iNoAddData, ref iStatus, ref pData, ref iNoData, ref pPoint, ref iNoPoint, ref ErrInfoStc);
                 GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMID, "Po WebIntegraDataExt", iLogIndex);
-                // The connection is released right after the core call, and again in finally; the
-                // later steps only convert memory that was already returned.
+                // The connection is released right after the core call, and the slot is forgotten so
+                // that finally does not free it again once another request holds it; the later steps
+                // only convert memory that was already returned.
                 GlobalElements.g_ConnectPool.ReleaseConnect(iHandler);
+                iHandler = -1;
                 GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, ErrInfoStc, iLogIndex);
 
                 if (iRetCode == 0)
