@@ -44,10 +44,10 @@ namespace GeoInfoVIntegra
         /// </summary>
         private void GetPrinterStatus(int iToken)
         {
-            foreach (ManagementObject obj2 in new ManagementObjectSearcher("SELECT * FROM Win32_Printer").Get())
+            foreach (ManagementObject printer in new ManagementObjectSearcher("SELECT * FROM Win32_Printer").Get())
             {
-                string reason = obj2["Name"].ToString().ToLower();
-                string message = "Printer :" + reason + "\n" + "Caption: " + obj2["Caption"] + "\n" + "Default: " + obj2["Default"] + "\n" + "Local: " + obj2["Local"] + "\n" + "Network: " + obj2["Network"] + "\n" + "PrinterStatus: " + obj2["PrinterStatus"] + "\n" + "StatusInfo: " + obj2["StatusInfo"] + "\n" + "WorkOffline: " + obj2["WorkOffline"] + "\n";
+                string name = printer["Name"].ToString().ToLower();
+                string message = "Printer :" + name + "\n" + "Caption: " + printer["Caption"] + "\n" + "Default: " + printer["Default"] + "\n" + "Local: " + printer["Local"] + "\n" + "Network: " + printer["Network"] + "\n" + "PrinterStatus: " + printer["PrinterStatus"] + "\n" + "StatusInfo: " + printer["StatusInfo"] + "\n" + "WorkOffline: " + printer["WorkOffline"] + "\n";
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, message, iToken);
             }
         }
@@ -69,15 +69,15 @@ namespace GeoInfoVIntegra
             GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.WARNING, "Poczatek Thread ExportWRG", iToken);
             GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, GlobalElements.g_MainConfig.GetDiskList(), -1);
             string csFileName = "";
-            int num3 = 0;
-            IntPtr ptr = IntPtr.Zero;
+            int iRetCode = 0;
+            IntPtr pSubjects = IntPtr.Zero;
             IntPtr pClauses = IntPtr.Zero;
             try
             {
                 string message = "Type: " + this.m_iType + " User: " + this.m_User + " Scale: " + this.m_scale + "\n";
                 message = message + "IdArr: ";
                 IOSRCommon.EdiValueStc[] idArr = null;
-                int num5;
+                int i;
                 // A null m_idG5 is treated like an empty one, as for the other inputs.
                 if ((this.m_idG5 != null) && (this.m_idG5.Length > 0))
                 {
@@ -85,15 +85,15 @@ namespace GeoInfoVIntegra
                     // Resizing a null array creates a new array of that length, so idArr stays
                     // null when m_idG5 is empty and iNoId becomes 0.
                     Array.Resize<IOSRCommon.EdiValueStc>(ref idArr, this.m_idG5.Length);
-                    for (num5 = 0; num5 < this.m_idG5.Length; num5++)
+                    for (i = 0; i < this.m_idG5.Length; i++)
                     {
-                        idArr[num5] = new IOSRCommon.EdiValueStc();
-                        idArr[num5].m_csValue = this.m_idG5[num5];
+                        idArr[i] = new IOSRCommon.EdiValueStc();
+                        idArr[i].m_csValue = this.m_idG5[i];
                         // Each value is appended to the log only at TRACE level or finer, because
                         // the lists can be long.
                         if (GlobalElements.g_MainConfig.m_Logger.eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
-                            message = message + this.m_idG5[num5].ToString();
+                            message = message + this.m_idG5[i].ToString();
                         }
                     }
                 }
@@ -101,27 +101,27 @@ namespace GeoInfoVIntegra
                 {
                     message = message + "pusta\n";
                 }
-                int num7 = 0;
+                int iNoSubjects = 0;
                 message = message + "\nSubjects:\n";
                 if ((this.m_subjects != null) && (this.m_subjects.Length > 0))
                 {
                     message = message + this.m_subjects.Length + "\n";
-                    num7 = this.m_subjects.Length;
+                    iNoSubjects = this.m_subjects.Length;
                     // Each int takes 4 bytes in unmanaged memory. For example, 3 subjects give a
                     // 12-byte block holding three 32-bit values in a row.
-                    ptr = Marshal.AllocCoTaskMem(num7 * 4);
+                    pSubjects = Marshal.AllocCoTaskMem(iNoSubjects * sizeof(int));
                     // The address is kept as a 64-bit long.
-                    long num6 = ptr.ToInt64();
-                    for (num5 = 0; num5 < num7; num5++)
+                    long iPtr = pSubjects.ToInt64();
+                    for (i = 0; i < iNoSubjects; i++)
                     {
-                        IntPtr ptr2 = new IntPtr(num6);
-                        Marshal.StructureToPtr(this.m_subjects[num5], ptr2, false);
+                        IntPtr pTmp = new IntPtr(iPtr);
+                        Marshal.StructureToPtr(this.m_subjects[i], pTmp, false);
                         // The write position moves forward by 4 bytes each time, so the values are
                         // packed with no gaps in the same order as m_subjects.
-                        num6 += Marshal.SizeOf(this.m_subjects[num5]);
+                        iPtr += Marshal.SizeOf(this.m_subjects[i]);
                         if (GlobalElements.g_MainConfig.m_Logger.eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
-                            message = message + this.m_subjects[num5] + "\n";
+                            message = message + this.m_subjects[i] + "\n";
                         }
                     }
                 }
@@ -129,25 +129,25 @@ namespace GeoInfoVIntegra
                 {
                     message = message + "null\n";
                 }
-                int num9 = 0;
+                int iNoClauses = 0;
                 message = message + "\nKlauzule: ";
                 if ((this.m_clauses != null) && (this.m_clauses.Length > 0))
                 {
                     message = message + this.m_clauses.Length + "\n";
-                    num9 = this.m_clauses.Length;
-                    ClauseStc[] clauseArray = new ClauseStc[num9];
+                    iNoClauses = this.m_clauses.Length;
+                    ClauseStc[] clauseArray = new ClauseStc[iNoClauses];
                     // The block size is the count times the marshalled size of one ClauseStc. Each
                     // clause is then written at its own offset in turn.
-                    pClauses = Marshal.AllocCoTaskMem(num9 * Marshal.SizeOf(clauseArray[0]));
-                    long integer = pClauses.ToInt64();
-                    for (int i = 0; i < num9; i++)
+                    pClauses = Marshal.AllocCoTaskMem(iNoClauses * Marshal.SizeOf(clauseArray[0]));
+                    long iPtr = pClauses.ToInt64();
+                    for (i = 0; i < iNoClauses; i++)
                     {
-                        IntPtr ptr5 = new IntPtr(integer);
+                        IntPtr pTmp = new IntPtr(iPtr);
                         // Each Clause is turned into its marshalling form before it is copied into
                         // the unmanaged block.
                         clauseArray[i] = this.m_clauses[i].GetClauseStc();
-                        Marshal.StructureToPtr(clauseArray[i], ptr5, false);
-                        integer += Marshal.SizeOf(clauseArray[i]);
+                        Marshal.StructureToPtr(clauseArray[i], pTmp, false);
+                        iPtr += Marshal.SizeOf(clauseArray[i]);
                         if (GlobalElements.g_MainConfig.m_Logger.eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
                             message = message + this.m_clauses[i] + "\n";
@@ -164,13 +164,13 @@ namespace GeoInfoVIntegra
                 {
                     message = message + this.m_owners.Length + "\n";
                     Array.Resize<IOSRCommon.EdiValueStc>(ref ownerIdArr, this.m_owners.Length);
-                    for (num5 = 0; num5 < this.m_owners.Length; num5++)
+                    for (i = 0; i < this.m_owners.Length; i++)
                     {
-                        ownerIdArr[num5] = new IOSRCommon.EdiValueStc();
-                        ownerIdArr[num5].m_csValue = this.m_owners[num5];
+                        ownerIdArr[i] = new IOSRCommon.EdiValueStc();
+                        ownerIdArr[i].m_csValue = this.m_owners[i];
                         if (GlobalElements.g_MainConfig.m_Logger.eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
-                            message = message + ownerIdArr[num5].m_csValue + "\n";
+                            message = message + ownerIdArr[i].m_csValue + "\n";
                         }
                     }
                 }
@@ -184,13 +184,13 @@ namespace GeoInfoVIntegra
                 {
                     message = message + this.m_jew.Length + "\n";
                     Array.Resize<IOSRCommon.EdiValueStc>(ref pJEW, this.m_jew.Length);
-                    for (num5 = 0; num5 < this.m_jew.Length; num5++)
+                    for (i = 0; i < this.m_jew.Length; i++)
                     {
-                        pJEW[num5] = new IOSRCommon.EdiValueStc();
-                        pJEW[num5].m_csValue = this.m_jew[num5];
+                        pJEW[i] = new IOSRCommon.EdiValueStc();
+                        pJEW[i].m_csValue = this.m_jew[i];
                         if (GlobalElements.g_MainConfig.m_Logger.eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
-                            message = message + pJEW[num5].m_csValue + "\n";
+                            message = message + pJEW[i].m_csValue + "\n";
                         }
                     }
                 }
@@ -228,12 +228,12 @@ namespace GeoInfoVIntegra
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.INFO, "Przed WebIntegraExportWrg", iToken);
                 // The native call fills csFileName and updates m_ErrInfoStc in place. A return
                 // value of 0 is the only one treated as success here.
-                num3 = WebIntegraExportWrg(IOSRCommon.IOSRConnectType.WEB, connect, this.m_iType, idArr, iNoId, ownerIdArr, iOwnerNoId, this.m_eFlags, ptr, num7, pClauses, num9, GlobalElements.g_MainConfig.m_ExportPath, GlobalElements.g_MainConfig.m_DefaultPrinter, this.m_User, this.m_scale, pJEW, iNoJew, out csFileName, ref this.m_ErrInfoStc);
+                iRetCode = WebIntegraExportWrg(IOSRCommon.IOSRConnectType.WEB, connect, this.m_iType, idArr, iNoId, ownerIdArr, iOwnerNoId, this.m_eFlags, pSubjects, iNoSubjects, pClauses, iNoClauses, GlobalElements.g_MainConfig.m_ExportPath, GlobalElements.g_MainConfig.m_DefaultPrinter, this.m_User, this.m_scale, pJEW, iNoJew, out csFileName, ref this.m_ErrInfoStc);
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.INFO, "Po WebIntegraExportWrg", iToken);
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.WARNING, this.m_ErrInfoStc, iToken);
                 // The file is read only when the native call succeeded and also gave back a
                 // non-empty name. Otherwise m_vBuffer keeps its earlier value.
-                if ((num3 == 0) && ((csFileName != null) && (csFileName != "")))
+                if ((iRetCode == 0) && ((csFileName != null) && (csFileName != "")))
                 {
                     // The export path and the file name are joined as plain strings, so
                     // m_ExportPath has to end with a separator.
@@ -259,12 +259,12 @@ namespace GeoInfoVIntegra
                 this.m_ErrInfoStc.m_csStack = exception.StackTrace;
                 this.m_bWasException = true;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.EXCEPTION, exception2, iToken);
+                GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.EXCEPTION, exception, iToken);
                 this.m_ErrInfoStc.m_iRetCode = 1;
-                this.m_ErrInfoStc.m_csMessage = exception2.Message;
-                this.m_ErrInfoStc.m_csStack = exception2.StackTrace;
+                this.m_ErrInfoStc.m_csMessage = exception.Message;
+                this.m_ErrInfoStc.m_csStack = exception.StackTrace;
                 this.m_bWasException = true;
             }
             finally
@@ -272,7 +272,7 @@ namespace GeoInfoVIntegra
                 // The connection is released even when the export throws. If GetConnect was never
                 // reached, the index passed here is still -1.
                 GlobalElements.g_ConnectPool.ReleaseConnect(index);
-                Marshal.FreeCoTaskMem(ptr);
+                Marshal.FreeCoTaskMem(pSubjects);
                 Marshal.FreeCoTaskMem(pClauses);
                 try
                 {
@@ -285,10 +285,10 @@ namespace GeoInfoVIntegra
                         GlobalElements.g_ThreadSemaphore.Release();
                     }
                 }
-                catch (Exception exception3)
+                catch (Exception exception)
                 {
                     GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, "g_ThreadSemaphore.Release Exception", iToken);
-                    GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, exception3, iToken);
+                    GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, exception, iToken);
                 }
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.WARNING, "Koniec Thread ExportWRG", iToken);
             }

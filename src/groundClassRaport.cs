@@ -42,34 +42,34 @@ namespace GeoInfoVIntegra
             IOSRCommon.IOSRDebugLevel eDebugLevel = GlobalElements.g_MainConfig.m_Logger.eDebugLevel;
             GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.WARNING, "Poczatek GroundClassRaport", iToken);
             string csFileName = "";
-            int num3 = 0;
-            IntPtr ptr = IntPtr.Zero;
+            int iRetCode = 0;
+            IntPtr pSubjects = IntPtr.Zero;
             IntPtr pClauses = IntPtr.Zero;
             try
             {
                 string message = "User: " + this.m_User + "\n";
                 message = message + "IdArr: ";
                 IOSRCommon.EdiValueStc[] idArr = null;
-                int length;
+                int i;
                 if ((this.m_idG5 != null) && (this.m_idG5.Length > 0))
                 {
                     message = message + this.m_idG5.Length + "\n";
                     Array.Resize<IOSRCommon.EdiValueStc>(ref idArr, this.m_idG5.Length);
-                    for (length = 0; length < this.m_idG5.Length; length++)
+                    for (i = 0; i < this.m_idG5.Length; i++)
                     {
-                        idArr[length] = new IOSRCommon.EdiValueStc();
-                        idArr[length].m_csValue = this.m_idG5[length];
+                        idArr[i] = new IOSRCommon.EdiValueStc();
+                        idArr[i].m_csValue = this.m_idG5[i];
                         if (eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
                             // A null id is replaced with an empty string only at TRACE level. At
                             // other levels the null is passed to the native call unchanged.
-                            if (this.m_idG5[length] != null)
+                            if (this.m_idG5[i] != null)
                             {
-                                message = message + this.m_idG5[length] + "\n";
+                                message = message + this.m_idG5[i] + "\n";
                             }
                             else
                             {
-                                idArr[length].m_csValue = "";
+                                idArr[i].m_csValue = "";
                                 message = message + "null\n";
                             }
                         }
@@ -80,24 +80,24 @@ namespace GeoInfoVIntegra
                     message = message + "pusta\n";
                 }
                 message = message + "\nSubjects: ";
-                int num5 = 0;
+                int iNoSubjects = 0;
                 if ((this.m_subjects != null) && (this.m_subjects.Length > 0))
                 {
                     message = message + this.m_subjects.Length + "\n";
-                    num5 = this.m_subjects.Length;
+                    iNoSubjects = this.m_subjects.Length;
                     // Each subject takes 4 bytes and they are packed with no gaps. For example, 5
                     // subjects give a 20-byte block.
-                    ptr = Marshal.AllocCoTaskMem(num5 * 4);
+                    pSubjects = Marshal.AllocCoTaskMem(iNoSubjects * sizeof(int));
                     // The address is kept as a 64-bit long.
-                    long num4 = ptr.ToInt64();
-                    for (length = 0; length < num5; length++)
+                    long iPtr = pSubjects.ToInt64();
+                    for (i = 0; i < iNoSubjects; i++)
                     {
-                        IntPtr ptr2 = new IntPtr(num4);
-                        Marshal.StructureToPtr(this.m_subjects[length], ptr2, false);
-                        num4 += Marshal.SizeOf(this.m_subjects[length]);
+                        IntPtr pTmp = new IntPtr(iPtr);
+                        Marshal.StructureToPtr(this.m_subjects[i], pTmp, false);
+                        iPtr += Marshal.SizeOf(this.m_subjects[i]);
                         if (eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
-                            message = message + this.m_subjects[length] + "\n";
+                            message = message + this.m_subjects[i] + "\n";
                         }
                     }
                 }
@@ -106,22 +106,22 @@ namespace GeoInfoVIntegra
                     message = message + "null\n";
                 }
                 message = message + "\nKlauzule: ";
-                int num7 = 0;
+                int iNoClauses = 0;
                 if ((this.m_clauses != null) && (this.m_clauses.Length > 0))
                 {
                     message = message + this.m_clauses.Length + "\n";
-                    num7 = this.m_clauses.Length;
-                    ClauseStc[] clauseArray = new ClauseStc[num7];
+                    iNoClauses = this.m_clauses.Length;
+                    ClauseStc[] clauseArray = new ClauseStc[iNoClauses];
                     // The size is the count times one marshalled ClauseStc, and the clauses are
                     // written in sequence.
-                    pClauses = Marshal.AllocCoTaskMem(num7 * Marshal.SizeOf(clauseArray[0]));
-                    long integer = pClauses.ToInt64();
-                    for (int i = 0; i < num7; i++)
+                    pClauses = Marshal.AllocCoTaskMem(iNoClauses * Marshal.SizeOf(clauseArray[0]));
+                    long iPtr = pClauses.ToInt64();
+                    for (i = 0; i < iNoClauses; i++)
                     {
-                        IntPtr ptr5 = new IntPtr(integer);
+                        IntPtr pTmp = new IntPtr(iPtr);
                         clauseArray[i] = this.m_clauses[i].GetClauseStc();
-                        Marshal.StructureToPtr(clauseArray[i], ptr5, false);
-                        integer += Marshal.SizeOf(clauseArray[i]);
+                        Marshal.StructureToPtr(clauseArray[i], pTmp, false);
+                        iPtr += Marshal.SizeOf(clauseArray[i]);
                         if (eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
                             message = message + this.m_clauses[i] + "\n";
@@ -138,13 +138,13 @@ namespace GeoInfoVIntegra
                 {
                     message = message + this.m_owners.Length + "\n";
                     Array.Resize<IOSRCommon.EdiValueStc>(ref ownerIdArr, this.m_owners.Length);
-                    for (length = 0; length < this.m_owners.Length; length++)
+                    for (i = 0; i < this.m_owners.Length; i++)
                     {
-                        ownerIdArr[length] = new IOSRCommon.EdiValueStc();
-                        ownerIdArr[length].m_csValue = this.m_owners[length];
+                        ownerIdArr[i] = new IOSRCommon.EdiValueStc();
+                        ownerIdArr[i].m_csValue = this.m_owners[i];
                         if (eDebugLevel <= IOSRCommon.IOSRDebugLevel.TRACE)
                         {
-                            message = message + ownerIdArr[length].ToString();
+                            message = message + ownerIdArr[i].ToString();
                         }
                     }
                 }
@@ -172,12 +172,12 @@ namespace GeoInfoVIntegra
                 IntPtr connect = GlobalElements.g_ConnectPool.GetConnect(IOSRCommon.IOSRConnectType.WEB, true, ref index);
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.INFO, "Po GetConnect", iToken);
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.INFO, "Przed WebIntegraExportWrg", iToken);
-                num3 = WebIntegraGroundClassReport(IOSRCommon.IOSRConnectType.WEB, connect, idArr, iNoId, ownerIdArr, iOwnerNoId, this.m_eFlags, ptr, num5, pClauses, num7, GlobalElements.g_MainConfig.m_ExportPath, GlobalElements.g_MainConfig.m_DefaultPrinter, this.m_User, out csFileName, ref this.m_ErrInfoStc);
+                iRetCode = WebIntegraGroundClassReport(IOSRCommon.IOSRConnectType.WEB, connect, idArr, iNoId, ownerIdArr, iOwnerNoId, this.m_eFlags, pSubjects, iNoSubjects, pClauses, iNoClauses, GlobalElements.g_MainConfig.m_ExportPath, GlobalElements.g_MainConfig.m_DefaultPrinter, this.m_User, out csFileName, ref this.m_ErrInfoStc);
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.INFO, "Po WebIntegraExportWrg", iToken);
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.WARNING, this.m_ErrInfoStc, iToken);
                 // A return value of 0x10 is accepted here as well as 0, so a file produced with
                 // that code is still read and returned.
-                if ((num3 == 0) || (num3 == 0x10))
+                if ((iRetCode == 0) || (iRetCode == 0x10))
                 {
                     if ((csFileName != null) && (csFileName != ""))
                     {
@@ -207,7 +207,7 @@ namespace GeoInfoVIntegra
                 // This runs in every case. If the connection was never obtained, the index passed
                 // here is -1.
                 GlobalElements.g_ConnectPool.ReleaseConnect(index);
-                Marshal.FreeCoTaskMem(ptr);
+                Marshal.FreeCoTaskMem(pSubjects);
                 Marshal.FreeCoTaskMem(pClauses);
                 try
                 {
@@ -219,10 +219,10 @@ namespace GeoInfoVIntegra
                         GlobalElements.g_ThreadSemaphore.Release();
                     }
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
                     GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, "g_ThreadSemaphore.Release Exception", iToken);
-                    GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, exception2, iToken);
+                    GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.DEBUG, exception, iToken);
                 }
                 GlobalElements.g_Logger.WriteLog(IOSRCommon.IOSRDebugLevel.WARNING, "Koniec GroundClassRaport", iToken);
             }

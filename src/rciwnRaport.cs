@@ -72,7 +72,7 @@ namespace GeoInfoVIntegra
               csMessage = csMessage + m_subjects.Length + "\n";
 
               iNoSubjects = m_subjects.Length;
-              subjPtr = Marshal.AllocCoTaskMem(iNoSubjects * 4);
+              subjPtr = Marshal.AllocCoTaskMem(iNoSubjects * sizeof(int));
               long subjAddr = subjPtr.ToInt64();
               for(int i=0;i<iNoSubjects;i++)
               {
