@@ -42,11 +42,10 @@ namespace GeoInfoVIntegra
           for(int i=0;i<m_Data.m_iClauseNo;i++)
           {
             ClauseStc tmpStc;
-            tmpStc = new ClauseStc();
 
             tmpStc = (ClauseStc) System.Runtime.InteropServices.Marshal.PtrToStructure(new IntPtr(addr), typeof(ClauseStc));
             clArr[i] = new Clause(tmpStc);
-            addr += (int) tmpStc.m_iSize;
+            addr += tmpStc.m_iSize;
           }
         }
         return(clArr);
@@ -71,7 +70,7 @@ namespace GeoInfoVIntegra
             IntPtr ptr = new IntPtr(addrDane);
             tmpStc[i] = value[i].GetClauseStc();
             System.Runtime.InteropServices.Marshal.StructureToPtr(tmpStc[i], ptr, false);
-            addrDane += (int) tmpStc[i].m_iSize;
+            addrDane += tmpStc[i].m_iSize;
           }
           m_Data.m_pClauseArr = ptrDane;
           m_Data.m_iClauseNo = value.Length;
@@ -232,7 +231,7 @@ namespace GeoInfoVIntegra
     [WebMethod(Description="")]
     public IOSRCommon.IOSRFullErrorData GetSubjects(out EdiSubject[] Subjects)
     {
-      IOSRCommon.IOSRFullErrorData ret = new IOSRCommon.IOSRFullErrorData();
+      IOSRCommon.IOSRFullErrorData ret;
       WebGeoInfoVIntegra a = new WebGeoInfoVIntegra();
       ret = a.GetSubjects(out Subjects);
       return(ret);
@@ -241,7 +240,7 @@ namespace GeoInfoVIntegra
     [WebMethod(Description="Funkcja zwraca treść klauzul znajdujących się w bazie Integry używanych do wypisów.")]
     public IOSRCommon.IOSRFullErrorData GetClause(out GetClauseParam Clause)
     {
-      IOSRCommon.IOSRFullErrorData ret = new IOSRCommon.IOSRFullErrorData();
+      IOSRCommon.IOSRFullErrorData ret;
       WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
       ret = caller.GetClause(out Clause);
       return(ret);
@@ -250,7 +249,7 @@ namespace GeoInfoVIntegra
     [WebMethod(Description="Funkcja sprawdza, czy webserwis jest aktywny.")]
     public IOSRCommon.IOSRFullErrorData CheckHeartBeat(out string csTime, out string csVersion, out string csExtData)
     {
-      IOSRCommon.IOSRFullErrorData ret = new IOSRCommon.IOSRFullErrorData();
+      IOSRCommon.IOSRFullErrorData ret;
       WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
       ret = caller.WebCheckHeartBeat(out csTime, out csVersion, out csExtData);
       return(ret);
@@ -259,7 +258,7 @@ namespace GeoInfoVIntegra
     [WebMethod(Description="Funkcja pozwalająca na filtrowanie danych bezpośrednio z Integry.")]
     public IOSRCommon.IOSRFullErrorData GetDataIntegra( IntegraFilterRecord[] filterInData, IntegraFilterRecord[] filterMetaData, out IntegraFilterRecord[] filterOutData )
     {
-      IOSRCommon.IOSRFullErrorData ret = new IOSRCommon.IOSRFullErrorData();
+      IOSRCommon.IOSRFullErrorData ret;
       WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
       ret = caller.WebGetDataIntegra( filterInData, filterMetaData, out filterOutData );
       return(ret);
@@ -268,7 +267,7 @@ namespace GeoInfoVIntegra
 	  [WebMethod(Description="")]
     public IOSRFullErrorData GetDataExt(string csCode, string csIdentifier, EdiDescribeData[] DescArr, EdiData[] AddDataArr, out int iStatus, out EdiData[] DataArr, out EdiPoint[] PointArr)
     {
-      IOSRCommon.IOSRFullErrorData ret = new IOSRCommon.IOSRFullErrorData();
+      IOSRCommon.IOSRFullErrorData ret;
       WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
       ret = caller.GetDataExt(csCode, csIdentifier, DescArr, AddDataArr, out iStatus, out DataArr, out PointArr);
       return(ret);

@@ -156,7 +156,7 @@ namespace GeoInfoVIntegra
                         Array.Resize(ref EdiNetAtrArr, iSize);
                         for (int j = 0; j < iSize; j++)
                         {
-                            EdiNetAttributeStc EdiNetAtrStc = new EdiNetAttributeStc();
+                            EdiNetAttributeStc EdiNetAtrStc;
                             EdiNetAtrStc = (EdiNetAttributeStc)Marshal.PtrToStructure(new IntPtr(iPtr), typeof(EdiNetAttributeStc));
                             EdiNetAtrArr[j] = new EdiNetAttribute(EdiNetAtrStc);
                             // Records are walked by the size each one reports in m_iSize rather
@@ -242,7 +242,6 @@ namespace GeoInfoVIntegra
         {
             Random generator = new Random();
             int iLogIndex = generator.Next(0, 100);
-            IOSRFullErrorData ErrFull = new IOSRFullErrorData();
             IOSRDebugLevel eDebugLevel = GlobalElements.g_MainConfig.m_Logger.eDebugLevel;
 
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Poczatek ExportWRG ##########", iLogIndex);
@@ -342,8 +341,7 @@ namespace GeoInfoVIntegra
             // 100000 ms (100 s) the request fails with a busy message instead of queuing further.
             if (GlobalElements.g_ThreadSemaphore.WaitOne(100000, false) == false)
             {
-                CWebException config = new CWebException("System zbyt obciążony. Spróbuj ponownie za chwilę.");
-                throw config;
+                throw new CWebException("System zbyt obciążony. Spróbuj ponownie za chwilę.");
             }
             
             try
@@ -411,7 +409,6 @@ namespace GeoInfoVIntegra
         {
             Random generator = new Random();
             int iLogIndex = generator.Next(0, 100);
-            IOSRFullErrorData ErrFull = new IOSRFullErrorData();
             IOSRDebugLevel eDebugLevel = GlobalElements.g_MainConfig.m_Logger.eDebugLevel;
 
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Poczatek WebIntegraGroundClassReport ##########", iLogIndex);
@@ -493,8 +490,7 @@ namespace GeoInfoVIntegra
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.WaitOne", iLogIndex);
             if (GlobalElements.g_ThreadSemaphore.WaitOne(100000, false) == false)
             {
-                CWebException config = new CWebException("System zbyt obciążony. Spróbuj ponownie za chwilę.");
-                throw config;
+                throw new CWebException("System zbyt obciążony. Spróbuj ponownie za chwilę.");
             }
 
             try
@@ -551,7 +547,6 @@ namespace GeoInfoVIntegra
             Random generator = new Random();
             int iLogIndex = generator.Next(0, 100);
             
-            IOSRFullErrorData ErrFull = new IOSRFullErrorData();
             IOSRDebugLevel eDebugLevel = GlobalElements.g_MainConfig.m_Logger.eDebugLevel;
 
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Poczatek rciwnRaport ##########", iLogIndex);
@@ -597,8 +592,7 @@ namespace GeoInfoVIntegra
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, "Przed g_ThreadSemaphore.WaitOne", iLogIndex);
             if (GlobalElements.g_ThreadSemaphore.WaitOne(100000, false) == false)
             {
-                CWebException config = new CWebException("System zbyt obciążony. Spróbuj ponownie za chwilę.");
-                throw config;
+                throw new CWebException("System zbyt obciążony. Spróbuj ponownie za chwilę.");
             }
 
             try
@@ -688,7 +682,7 @@ namespace GeoInfoVIntegra
                             long iPtr = pSubjects.ToInt64();
                             for (int i = 0; i < iNoSubject; i++)
                             {
-                                EdiSubjectStc SubStc = new EdiSubjectStc();
+                                EdiSubjectStc SubStc;
                                 SubStc = (EdiSubjectStc)Marshal.PtrToStructure(new IntPtr(iPtr), typeof(EdiSubjectStc));
                                 Subjects[i] = new EdiSubject(SubStc);
                                 // Entries are spaced by the marshalled size of EdiSubjectStc, so
@@ -703,7 +697,7 @@ namespace GeoInfoVIntegra
                         }
                     }
                 }
-                return new IOSRFullErrorData(ErrInfoStc);;
+                return new IOSRFullErrorData(ErrInfoStc);
             }
             catch (Exception e)
             {
@@ -760,7 +754,7 @@ namespace GeoInfoVIntegra
                     string csMessage = "Lista Klauzul: \n";
                     if (pClause != IntPtr.Zero)
                     {
-                        GetClauseParamStc GetClauseStc = new GetClauseParamStc();
+                        GetClauseParamStc GetClauseStc;
                         // The core returns one clause structure, not an array; a null pointer
                         // leaves Clause null with only the header logged.
                         GetClauseStc = (GetClauseParamStc)Marshal.PtrToStructure(pClause, typeof(GetClauseParamStc));
@@ -825,7 +819,7 @@ namespace GeoInfoVIntegra
                 GlobalElements.g_MainConfig.MapDrive(true);
                 pDB = GlobalElements.g_ConnectPool.GetConnect(IOSRConnectType.CT_READ_WRITE, true, ref iHandler, true);
                 ErrInfoStc.m_iRetCode = 0;
-                return new IOSRFullErrorData(ErrInfoStc); ;
+                return new IOSRFullErrorData(ErrInfoStc);
             }
             catch (AccessViolationException e)
             {
@@ -865,7 +859,7 @@ namespace GeoInfoVIntegra
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMAX, "########## Poczatek WebGetDataIntegra ##########", iLogIndex);
 
             IOSRFullErrorDataStc ErrInfoStc = new IOSRFullErrorDataStc();
-            string csMessage = "";
+            string csMessage;
             int iRetCode = 1;
             IntPtr pDataOut = IntPtr.Zero;
             int iOutSize = 0, iOutBufSize = 0, iInSize = 0, iInBufSize = 0, iMetaSize = 0, iMetaBufSize = 0;
@@ -880,7 +874,7 @@ namespace GeoInfoVIntegra
                 // e.g. 2 records of 3 attributes give iInSize 2 and iInBufSize 6.
                 for (int i = 0; i < filterInData.Length; i++)
                 {
-                    EdiNetAttributeStc[] inStc = new EdiNetAttributeStc[0];
+                    EdiNetAttributeStc[] inStc;
                     inStc = filterInData[i].GetEdiNetAttributeStc(i);
                     ArrayList tmpArray = new ArrayList();
                     tmpArray.AddRange(filterInStc);
@@ -904,7 +898,7 @@ namespace GeoInfoVIntegra
                 csMessage += filterMetaData.Length.ToString() + "\n";
                 for (int i = 0; i < filterMetaData.Length; i++)
                 {
-                    EdiNetAttributeStc[] inStc = new EdiNetAttributeStc[0];
+                    EdiNetAttributeStc[] inStc;
                     inStc = filterMetaData[i].GetEdiNetAttributeStc(i);
                     ArrayList tmpArray = new ArrayList();
                     tmpArray.AddRange(filterMetaStc);
@@ -966,12 +960,11 @@ namespace GeoInfoVIntegra
                     long iPtr = pDataOut.ToInt64();
                     for (int i = 0; i < iOutSize; i++)
                     {
-                        outStc[i] = new EdiNetAttributeStc();
                         outStc[i] = (EdiNetAttributeStc)Marshal.PtrToStructure(new IntPtr(iPtr), typeof(EdiNetAttributeStc));
                         iPtr += Marshal.SizeOf(outStc[i]);
                     }
 
-                    IOSRFullErrorData ErrFull = new IOSRFullErrorData();
+                    IOSRFullErrorData ErrFull;
                     // Regroups the flat attribute list into filter records; a conversion error is
                     // returned in place of the core's error data.
                     ErrFull = IntegraFilterRecord.GetFilterArray(outStc, out filterOutData);
@@ -1141,7 +1134,7 @@ namespace GeoInfoVIntegra
                             long iPtr = pData.ToInt64();
                             for (int i = 0; i < iNoData; i++)
                             {
-                                EdiDataStc EdiDataStc = new EdiDataStc();
+                                EdiDataStc EdiDataStc;
                                 EdiDataStc = (EdiDataStc)Marshal.PtrToStructure(new IntPtr(iPtr), typeof(EdiDataStc));
                                 DataArr[i] = new EdiData(EdiDataStc);
                                 iPtr += Marshal.SizeOf(EdiDataStc);
@@ -1164,7 +1157,7 @@ namespace GeoInfoVIntegra
                             long iPtr = pPoint.ToInt64();
                             for (int i = 0; i < iNoPoint; i++)
                             {
-                                EdiPointStc EdiPointStc = new EdiPointStc();
+                                EdiPointStc EdiPointStc;
                                 EdiPointStc = (EdiPointStc)Marshal.PtrToStructure(new IntPtr(iPtr), typeof(EdiPointStc));
                                 PointArr[i] = new EdiPoint(EdiPointStc);
                                 iPtr += Marshal.SizeOf(EdiPointStc);

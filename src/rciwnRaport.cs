@@ -118,7 +118,7 @@ namespace GeoInfoVIntegra
             {
               FileStream sourceFile = new FileStream(GlobalElements.g_MainConfig.m_ExportPath + csFileName, FileMode.Open);
               int iFileLen = (int) sourceFile.Length;
-              BinaryReader readBinary = new BinaryReader(sourceFile as System.IO.Stream);
+              BinaryReader readBinary = new BinaryReader(sourceFile);
               m_vBuffer = readBinary.ReadBytes(iFileLen);
               readBinary.Close();
               sourceFile.Close();
