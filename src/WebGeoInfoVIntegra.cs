@@ -80,7 +80,7 @@ namespace GeoInfoVIntegra
             if (csIdArr != null)
             {
                 csMessage += csIdArr.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (i = 0; i < csIdArr.Length; i++)
                         csMessage += csIdArr[i] + "\n";
@@ -107,7 +107,7 @@ namespace GeoInfoVIntegra
                     IntPtr pTmp = new IntPtr(iPtr);
                     Marshal.StructureToPtr(Subjects[j], pTmp, false);
                     iPtr += Marshal.SizeOf(Subjects[j]);
-                    if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                    if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                         csMessage += Subjects[j] + "\n";
                 }
             }
@@ -183,7 +183,7 @@ namespace GeoInfoVIntegra
                             OwnerTmp.Identifier = EdiNetAtrArr[j + 2].csValue;
                             OwnerList[iOwnIndex] = OwnerTmp;
                             j += 2;
-                            if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                            if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                                 csMessage += OwnerTmp.ToString();
                         }
                         Owners[i].OwnerList = OwnerList;
@@ -255,7 +255,7 @@ namespace GeoInfoVIntegra
             if (idG5 != null && idG5.Length > 0)
             {
                 csMessage += idG5.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < idG5.Length; i++)
                         csMessage += idG5[i] + "\n";
@@ -268,7 +268,7 @@ namespace GeoInfoVIntegra
             if (owners != null && owners.Length > 0)
             {
                 csMessage += owners.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < owners.Length; i++)
                         csMessage += owners[i] + "\n";
@@ -281,7 +281,7 @@ namespace GeoInfoVIntegra
             if (Subjects != null && Subjects.Length > 0)
             {
                 csMessage += Subjects.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < Subjects.Length; i++)
                         csMessage += Subjects[i].ToString() + "\n";
@@ -294,7 +294,7 @@ namespace GeoInfoVIntegra
             if (Clauses != null && Clauses.Length > 0)
             {
                 csMessage += Clauses.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < Clauses.Length; i++)
                         csMessage += Clauses[i].ToString();
@@ -307,7 +307,7 @@ namespace GeoInfoVIntegra
             if (JEW != null && JEW.Length > 0)
             {
                 csMessage += JEW.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < JEW.Length; i++)
                         csMessage += JEW[i] + "\n";
@@ -422,7 +422,7 @@ namespace GeoInfoVIntegra
             if (idG5 != null && idG5.Length > 0)
             {
                 csMessage += idG5.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < idG5.Length; i++)
                         csMessage += idG5[i] + "\n";
@@ -435,7 +435,7 @@ namespace GeoInfoVIntegra
             if (owners != null && owners.Length > 0)
             {
                 csMessage += owners.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < owners.Length; i++)
                         csMessage += owners[i] + "\n";
@@ -448,7 +448,7 @@ namespace GeoInfoVIntegra
             if (Subjects != null && Subjects.Length > 0)
             {
                 csMessage += Subjects.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < Subjects.Length; i++)
                         csMessage += Subjects[i].ToString() + "\n";
@@ -461,7 +461,7 @@ namespace GeoInfoVIntegra
             if (Clauses != null && Clauses.Length > 0)
             {
                 csMessage += Clauses.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < Clauses.Length; i++)
                         csMessage += Clauses[i].ToString();
@@ -558,7 +558,7 @@ namespace GeoInfoVIntegra
             if (idG5 != null && idG5.Length > 0)
             {
                 csMessage += idG5.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < idG5.Length; i++)
                         csMessage += idG5[i] + "\n";
@@ -571,7 +571,7 @@ namespace GeoInfoVIntegra
             if (Subjects != null && Subjects.Length > 0)
             {
                 csMessage += Subjects.Length.ToString() + "\n";
-                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                 {
                     for (int i = 0; i < Subjects.Length; i++)
                         csMessage += Subjects[i] + "\n";
@@ -689,7 +689,7 @@ namespace GeoInfoVIntegra
                                 // the managed layout has to match the core's record layout
                                 // exactly.
                                 iPtr += Marshal.SizeOf(SubStc);
-                                if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                                if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                                     csMessage += Subjects[i] + "\n";
                             }
                             Marshal.FreeCoTaskMem(pSubjects);
@@ -880,7 +880,7 @@ namespace GeoInfoVIntegra
                     tmpArray.AddRange(filterInStc);
                     tmpArray.AddRange(inStc);
                     filterInStc = (EdiNetAttributeStc[])tmpArray.ToArray(typeof(EdiNetAttributeStc));
-                    if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                    if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                         csMessage += filterInData[i].ToString();
                 }
                 iInSize = filterInData.Length;
@@ -904,7 +904,7 @@ namespace GeoInfoVIntegra
                     tmpArray.AddRange(filterMetaStc);
                     tmpArray.AddRange(inStc);
                     filterMetaStc = (EdiNetAttributeStc[])tmpArray.ToArray(typeof(EdiNetAttributeStc));
-                    if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                    if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                         csMessage += filterMetaData[i].ToString();
                 }
                 iMetaSize = filterMetaData.Length;
@@ -914,7 +914,7 @@ namespace GeoInfoVIntegra
                 csMessage = "null\n";
             GlobalElements.g_Logger.WriteLog(IOSRDebugLevel.debugMIN, csMessage, iLogIndex);
 
-            if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+            if (eDebugLevel <= IOSRDebugLevel.debugFULL)
             {
                 csMessage = "filterInStc: ";
                 for (int i = 0; i < filterInStc.Length; i++)
@@ -970,7 +970,7 @@ namespace GeoInfoVIntegra
                     ErrFull = IntegraFilterRecord.GetFilterArray(outStc, out filterOutData);
                     if (ErrFull.iRetCode == 0)
                     {
-                        if ((int)eDebugLevel <= (int)IOSRDebugLevel.debugFULL)
+                        if (eDebugLevel <= IOSRDebugLevel.debugFULL)
                         {
                             csMessage = "OutArr:\n";
                             if (filterOutData != null && filterOutData.Length > 0)
@@ -1076,7 +1076,7 @@ namespace GeoInfoVIntegra
                     EdiDescribeDataStc DescStc = DescArr[i].GetEdiDescribeDataStc();
                     Marshal.StructureToPtr(DescStc, pDescTmp, false);
                     iPtr += Marshal.SizeOf(DescStc);
-                    if ((int)eDebLev <= (int)IOSRDebugLevel.debugFULL)
+                    if (eDebLev <= IOSRDebugLevel.debugFULL)
                         csMessage += DescArr[i];
                 }
                 iNoDesc = DescArr.Length;
@@ -1096,7 +1096,7 @@ namespace GeoInfoVIntegra
                     EdiDataStc AdDaStc = AddDataArr[i].GetEdiDataStc();
                     Marshal.StructureToPtr(AdDaStc, pAdDaTmp, false);                   
                     iPtr += Marshal.SizeOf(AdDaStc);
-                    if ((int)eDebLev <= (int)IOSRDebugLevel.debugFULL)
+                    if (eDebLev <= IOSRDebugLevel.debugFULL)
                         csMessage += AddDataArr[i];
                 }
                 iNoAddData = AddDataArr.Length;
@@ -1138,7 +1138,7 @@ namespace GeoInfoVIntegra
                                 EdiDataStc = (EdiDataStc)Marshal.PtrToStructure(new IntPtr(iPtr), typeof(EdiDataStc));
                                 DataArr[i] = new EdiData(EdiDataStc);
                                 iPtr += Marshal.SizeOf(EdiDataStc);
-                                if ((int)eDebLev <= (int)IOSRDebugLevel.debugFULL)
+                                if (eDebLev <= IOSRDebugLevel.debugFULL)
                                     csMessage += DataArr[i];
                             }
                             Marshal.FreeCoTaskMem(pData);
@@ -1161,7 +1161,7 @@ namespace GeoInfoVIntegra
                                 EdiPointStc = (EdiPointStc)Marshal.PtrToStructure(new IntPtr(iPtr), typeof(EdiPointStc));
                                 PointArr[i] = new EdiPoint(EdiPointStc);
                                 iPtr += Marshal.SizeOf(EdiPointStc);
-                                if ((int)eDebLev <= (int)IOSRDebugLevel.debugFULL)
+                                if (eDebLev <= IOSRDebugLevel.debugFULL)
                                     csMessage += PointArr[i];
                             }
                             Marshal.FreeCoTaskMem(pPoint);
