@@ -180,8 +180,8 @@ namespace GeoInfoVIntegra
 
       if(idArr != null)
       {
-        WebGeoInfoVIntegra a = new WebGeoInfoVIntegra();
-        ret = a.GetOwner(idArr, Subjects, out Owners);
+        WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
+        ret = caller.GetOwner(idArr, Subjects, out Owners);
       }
       return(ret);
     }
@@ -194,8 +194,8 @@ namespace GeoInfoVIntegra
 
       if(idG5 != null)
       {
-        WebGeoInfoVIntegra a = new WebGeoInfoVIntegra();
-        ret = a.ExportWRG(iType, idG5, owners, eFlags, Subjects, Clauses, User, Scale, JEW, out vBuffer);
+        WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
+        ret = caller.ExportWRG(iType, idG5, owners, eFlags, Subjects, Clauses, User, Scale, JEW, out vBuffer);
       }
       return(ret);
     }
@@ -208,8 +208,8 @@ namespace GeoInfoVIntegra
 
       if(idG5 != null)
       {
-        WebGeoInfoVIntegra a = new WebGeoInfoVIntegra();
-        ret = a.WebIntegraGroundClassReport(idG5, owners, eFlags, Subjects, Clauses, User, out vBuffer);
+        WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
+        ret = caller.WebIntegraGroundClassReport(idG5, owners, eFlags, Subjects, Clauses, User, out vBuffer);
       }
       return(ret);
     }
@@ -222,8 +222,8 @@ namespace GeoInfoVIntegra
 
       if(idG5 != null)
       {
-        WebGeoInfoVIntegra a = new WebGeoInfoVIntegra();
-        ret = a.rciwnRaport(idG5, Subjects, out vBuffer);
+        WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
+        ret = caller.rciwnRaport(idG5, Subjects, out vBuffer);
       }
       return(ret);
     }
@@ -232,8 +232,8 @@ namespace GeoInfoVIntegra
     public IOSRCommon.IOSRFullErrorData GetSubjects(out EdiSubject[] Subjects)
     {
       IOSRCommon.IOSRFullErrorData ret;
-      WebGeoInfoVIntegra a = new WebGeoInfoVIntegra();
-      ret = a.GetSubjects(out Subjects);
+      WebGeoInfoVIntegra caller = new WebGeoInfoVIntegra();
+      ret = caller.GetSubjects(out Subjects);
       return(ret);
     }
 

@@ -7,7 +7,7 @@ using System.Threading;
 namespace IOSRCommon
 {
   /// <summary>
-  /// Appends one line a message (time, level, token, text) to the log file, when the message's
+  /// Appends one line per message (time, level, token, text) to the log file, when the message's
   /// level is at least eDebugLevel.
   /// </summary>
   public class IOSRLogger
